@@ -7,8 +7,10 @@ It listens on 127.0.0.1 only, and the program reaches it as its HTTPS proxy
 (https_proxy=http://127.0.0.1:PORT): it answers CONNECT updates.example:443 with 200, then speaks
 TLS on the same connection with a certificate for updates.example and answers GET requests with
 the files of FOLDER (404 for what is not there). On its first start it makes that certificate
-with openssl, beside this file; at every start it adds it to the user's Mono trust store with
-cert-sync --user. When it is ready it prints the port it listens on.
+with openssl, beside this file, under a subject of its own (cert-sync mixes up certificates
+whose subjects are alike); at every start it puts it in the user's Mono trust store with
+cert-sync --user, which keeps there only the certificates it is given. When it is ready it
+prints the port it listens on.
 """
 import functools
 import http.server
@@ -40,7 +42,7 @@ def main(port, folder):
     cert, key = (os.path.join(here, HOST + ending) for ending in ('.crt', '.key'))
     if not os.path.exists(cert):
         subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes',
-                        '-days', '3650', '-subj', '/CN=' + HOST,
+                        '-days', '3650', '-subj', '/CN=' + HOST + '/O=' + os.urandom(4).hex(),
                         '-addext', 'subjectAltName=DNS:' + HOST,
                         '-keyout', key, '-out', cert], check=True, capture_output=True)
     subprocess.run(['cert-sync', '--quiet', '--user', cert], check=True)
