@@ -49,20 +49,20 @@ static class Ui
         }
     }
 
-    // Answers the message box with this caption when the program shows it (under Mono a message
-    // box is a form of Application.OpenForms); the check returned tells when it is answered.
-    public static Func<bool> Answer(string caption, DialogResult result)
+    // Answers the next message box that the program shows (under Mono a message box is a form of
+    // Application.OpenForms); the function returned gives its caption once it is answered.
+    public static Func<string> Answer(DialogResult result)
     {
-        var answered = false;
+        string caption = null;
         var timer = new Timer { Interval = 20 };
         timer.Tick += (sender, args) => {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == caption);
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => !(form is DaltetorGames));
             if (box == null) return;
             timer.Dispose();
+            caption = box.Text;
             box.DialogResult = result;
-            answered = true;
         };
         timer.Start();
-        return () => answered;
+        return () => caption;
     }
 }

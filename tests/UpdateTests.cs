@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -10,6 +11,8 @@ using Xunit;
 public class UpdateServer : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "daltetor-updates-" + Guid.NewGuid());
+    // The requests that the server has answered.
+    public readonly StringBuilder Log = new StringBuilder();
     readonly Process server;
 
     public UpdateServer()
@@ -17,7 +20,9 @@ public class UpdateServer : IDisposable
         Directory.CreateDirectory(Path.Combine(Folder, "downloads"));
         server = Process.Start(new ProcessStartInfo("python3",
             "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update-server.py") + "\" 0 \"" + Folder + "\"") {
-            UseShellExecute = false, RedirectStandardOutput = true });
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        server.ErrorDataReceived += (sender, line) => { lock (Log) Log.AppendLine(line.Data); };
+        server.BeginErrorReadLine();
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + server.StandardOutput.ReadLine());
     }
 
@@ -59,9 +64,10 @@ public class UpdateTests : IClassFixture<UpdateServer>
             updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Daltetor", "Updates");
             if (Directory.Exists(updates)) Directory.Delete(updates, true);
             var item = Ui.Item(form, "Aggiorna");
-            var answered = Ui.Answer(caption, answer);
+            var box = Ui.Answer(answer);
             item.PerformClick();
-            Ui.WaitFor(answered);
+            Ui.WaitFor(() => box() != null);
+            Assert.Equal(caption, box());
             Ui.WaitFor(() => item.Enabled);
             Assert.Equal("Aggiorna", item.Text);
         }
@@ -91,5 +97,6 @@ public class UpdateTests : IClassFixture<UpdateServer>
     {
         Publish(4, host, hashMatches);
         Assert.Empty(Update("Aggiornamento", DialogResult.OK));
+        lock (server.Log) Assert.DoesNotContain("updates.other.example", server.Log.ToString());
     }
 }
