@@ -55,7 +55,8 @@ public class UpdateTests : IClassFixture<UpdateServer>
         return installer;
     }
 
-    // Clicks "Aggiorna" and answers the box with this caption; returns the files left in Updates.
+    // Clicks "Aggiorna", answers the box that it shows, which must have this caption, and returns
+    // the files left in the Updates folder.
     string[] Update(string caption, DialogResult answer)
     {
         string updates;
