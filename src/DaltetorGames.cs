@@ -48,17 +48,17 @@ class DaltetorGames : Form
             Font = new Font("Segoe UI", 10f),
             Padding = new Padding(8, 5, 8, 5)
         };
-        var home_item = new ToolStripMenuItem("I tuoi giochi");
+        var homeItem = new ToolStripMenuItem("I tuoi giochi");
         // Before the browser has started, setting Source would not show the home page, so clicks
         // are ignored until then.
-        home_item.Click += (s, e) => { if (browser.CoreWebView2 != null) browser.Source = new Uri(home); };
-        menu.Items.Add(home_item);
-        var full_item = new ToolStripMenuItem("Schermo intero (F11)");
-        full_item.Click += (s, e) => ToggleFull();
-        menu.Items.Add(full_item);
-        var site_item = new ToolStripMenuItem("Sito ufficiale");
-        site_item.Click += (s, e) => OpenExternal("https://games-site.example/games");
-        menu.Items.Add(site_item);
+        homeItem.Click += (s, e) => { if (browser.CoreWebView2 != null) browser.Source = new Uri(home); };
+        menu.Items.Add(homeItem);
+        var fullItem = new ToolStripMenuItem("Schermo intero (F11)");
+        fullItem.Click += (s, e) => ToggleFull();
+        menu.Items.Add(fullItem);
+        var siteItem = new ToolStripMenuItem("Sito ufficiale");
+        siteItem.Click += (s, e) => OpenExternal("https://games-site.example/games");
+        menu.Items.Add(siteItem);
         update.Click += async (s, e) => await UpdateApp();
         menu.Items.Add(update);
         browser.Dock = DockStyle.Fill;
@@ -101,13 +101,13 @@ class DaltetorGames : Form
             // to the install prompt below.
             CoreWebView2Environment.GetAvailableBrowserVersionString();
 
-            var user_data = Path.Combine(Environment.GetFolderPath(
+            var userData = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "Daltetor",
                 "GamesWindows");
-            Directory.CreateDirectory(user_data);
+            Directory.CreateDirectory(userData);
             // A fixed per-user data folder keeps browser storage, including game saves, across
             // runs and updates.
-            var env = await CoreWebView2Environment.CreateAsync(null, user_data);
+            var env = await CoreWebView2Environment.CreateAsync(null, userData);
             await browser.EnsureCoreWebView2Async(env);
 
             browser.CoreWebView2.SetVirtualHostNameToFolderMapping(
