@@ -140,7 +140,7 @@ class DaltetorGames : Form
                     StringComparison.OrdinalIgnoreCase)) return;
                 args.Handled = true;
                 var download = args.DownloadOperation;
-                download.StateChanged += (origin, change) => {
+                download.StateChanged += (s, e) => {
                     // StateChanged can fire after the window closes and off the UI thread, so
                     // completion is marshalled with BeginInvoke and skipped once the form is
                     // disposed.
